@@ -91,12 +91,11 @@ namespace BelroTix {
             }
             // Ids are comma-separated and trimmed, so "A, B" queries "A" and then "B", with one
             // chkdev2.exe run per id, in order.
-            var split = chkdev.Split(",");
+            var split = chkdev.Split(',');
             foreach (var device in split) {
                 System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo();
                 startInfo.FileName = "chkdev2.exe";
-                startInfo.ArgumentList.Add("/GetDevice");
-                startInfo.ArgumentList.Add(device.Trim());
+                startInfo.Arguments = "/GetDevice \"" + device.Trim() + "\"";
                 startInfo.RedirectStandardOutput = true;
                 startInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
                 startInfo.UseShellExecute = false;
@@ -136,7 +135,7 @@ namespace BelroTix {
             if (this.chkdev == null) {
                 return true;
             }
-            var split = chkdev.Split(",");
+            var split = chkdev.Split(',');
             foreach (var device in split) {
                 // Entries starting with "T" are matched against the model name and do not start
                 // chkdev2. The test runs before any trimming, so an entry with a leading space is
@@ -145,15 +144,14 @@ namespace BelroTix {
                     // This compares the text after "T" with the second dash-separated part of the
                     // parent model's name. For "X-40", "T40" matches. A model name without a dash
                     // throws here.
-                    if (selected.parentModel.name.Split("-")[1].Equals(device.Substring(1))) {
+                    if (selected.parentModel.name.Split('-')[1].Equals(device.Substring(1))) {
                         return true;
                     }
                 }
                 else {
                     System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo();
                     startInfo.FileName = "chkdev2.exe";
-                    startInfo.ArgumentList.Add("/GetDevice");
-                    startInfo.ArgumentList.Add(device.Trim());
+                    startInfo.Arguments = "/GetDevice \"" + device.Trim() + "\"";
                     startInfo.RedirectStandardOutput = true;
                     startInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
                     startInfo.UseShellExecute = false;
@@ -382,8 +380,8 @@ namespace BelroTix {
                                 // Images come from an "images" folder relative to the current
                                 // working directory. Image.FromFile keeps each file open for as
                                 // long as the image is alive.
-                                button.overview = System.Drawing.Image.FromFile("images\\" + buttonNode.Attributes["overview"].Value);
-                                button.closeup = System.Drawing.Image.FromFile("images\\" + buttonNode.Attributes["close"].Value);
+                                button.overview = System.Drawing.Image.FromFile(System.IO.Path.Combine("images", buttonNode.Attributes["overview"].Value));
+                                button.closeup = System.Drawing.Image.FromFile(System.IO.Path.Combine("images", buttonNode.Attributes["close"].Value));
                                 var functionNodes = buttonNode.FirstChild;
                                 var functionlist = new System.Collections.Generic.List<Function>();
                                 for (; functionNodes != null; functionNodes = functionNodes.NextSibling) {

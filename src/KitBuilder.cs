@@ -330,7 +330,7 @@ namespace BelroTix
                         {
                             if (curr_file.Contains(".xml"))
                             {
-                                ufolder.installer_prefix = Path.GetFileNameWithoutExtension(curr_file).Split("_License1")[0];
+                                ufolder.installer_prefix = Path.GetFileNameWithoutExtension(curr_file).Split(new[] { "_License1" }, StringSplitOptions.None)[0];
                                 ufolder.license = curr_file;
                             }
                             if (curr_file.Contains(".msix"))
