@@ -21,12 +21,11 @@ namespace BelroTix
         public TableLayoutPanel BIOSTbl = newTable(1);
         public TableLayoutPanel UWPTbl = newTable(1);
         public TableLayoutPanel btnTbl = newTable(3);
-        public Button buildButton = new Button { Text = "Build Kit" };
+        private Button buildButton = new Button { Text = "Build Kit" };
         public ProgressBar progressBar = new ProgressBar();
         public Label progressLabel = new Label { AutoSize = true, Visible = false };
         public Label completedLabel = new Label { AutoSize = true };
         public Label exitLabel = new Label { AutoSize = true, Visible = false, Text = "You may now close this window." };
-        public KitBuilder builder;
 
         public MainForm()
         {
@@ -86,7 +85,7 @@ namespace BelroTix
         private static void fill(ComboBox box, object[] items)
         {
             box.Items.Clear();
-            box.Items.AddRange(items ?? new object[0]);
+            box.Items.AddRange(items);
             if (box.Items.Count > 0)
             {
                 box.SelectedIndex = 0;
@@ -179,7 +178,7 @@ namespace BelroTix
             completedLabel.Text = "";
             exitLabel.Visible = false;
             progressLabel.Visible = true;
-            builder = new KitBuilder(progressBar, progressLabel, completedLabel, new WebClient(), false, exitLabel);
+            var builder = new KitBuilder(progressBar, progressLabel, completedLabel, new WebClient(), false, exitLabel);
             builder.worker = new BackgroundWorker { WorkerReportsProgress = true };
             builder.worker.DoWork += builder.backgroundWorker1_DoWork;
             builder.worker.ProgressChanged += builder.backgroundWorker1_ProgressChanged;
