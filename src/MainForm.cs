@@ -10,7 +10,7 @@ namespace BelroTix
 {
     public class MainForm : Form
     {
-        public DataReader reader;
+        private DataReader reader;
         public ComboBox modelBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
         public ComboBox markBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
         public ComboBox osBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
@@ -92,13 +92,13 @@ namespace BelroTix
             }
         }
 
-        public void showModel(Model model)
+        private void showModel(Model model)
         {
             modelPicture.Image = Image.FromFile(Path.Combine("images", model.img));
             fill(markBox, model.marks);
         }
 
-        public void showMark(Mark mark)
+        private void showMark(Mark mark)
         {
             fill(osBox, mark.operatingSystems);
             fillChecks(driversTbl, mark.drivers.Where(driver => driver.isSupported()).Select(driver => new CheckBox { Text = driver.name, Tag = driver }));
