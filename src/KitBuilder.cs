@@ -230,6 +230,11 @@ namespace BelroTix
 
         public void client_Completed(object? sender, AsyncCompletedEventArgs? args)
         {
+            if (args.Error != null)
+            {
+                MessageBox.Show(args.Error.ToString());
+                return;
+            }
             downloadLinks.RemoveAt(0);
             if (downloadLinks.Count > 0)
             {
@@ -290,6 +295,11 @@ namespace BelroTix
 
         public void backgroundWorker1_WorkCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                MessageBox.Show(e.Error.ToString());
+                return;
+            }
             buildDriversInstall();
             buildUWPPinstall();
             buildBIOSInstall();

@@ -173,6 +173,32 @@ namespace BelroTix.Tests
             }
         }
 
+        [Fact]
+        public void AFailedDownloadOrUnpackIsShownAndNoKitIsZipped()
+        {
+            var corrupt = Path.Combine(folder, "corrupt.zip");
+            File.WriteAllText(corrupt, "not a whole zip");
+            foreach (var (tag, table) in new (object, int)[] { (new BIOS { link = "http://127.0.0.1:8765/missing.exe" }, 1), (new Driver { link = new Uri(corrupt).AbsoluteUri }, 0) })
+            {
+                using (var form = new MainForm())
+                using (var timer = new Timer { Interval = 50, Enabled = true })
+                {
+                    var errors = 0;
+                    timer.Tick += (sender, e) => Application.OpenForms.Cast<Form>().Where(dialog => dialog != form).ToList().ForEach(dialog => { errors++; dialog.Close(); });
+                    form.Show();
+                    new[] { form.driversTbl, form.BIOSTbl }[table].Controls.Add(new CheckBox { Checked = true, Tag = tag });
+                    form.buildKit(folder);
+                    for (var watch = Stopwatch.StartNew(); errors == 0 && watch.Elapsed < TimeSpan.FromSeconds(20); System.Threading.Thread.Sleep(10))
+                    {
+                        Application.DoEvents();
+                    }
+                    Assert.Equal(1, errors);
+                    Assert.Equal("", form.completedLabel.Text);
+                    Assert.False(File.Exists(kit + ".zip"));
+                }
+            }
+        }
+
         static TableLayoutPanel table(params CheckBox[] checks)
         {
             var result = new TableLayoutPanel();
