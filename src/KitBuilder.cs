@@ -353,6 +353,10 @@ namespace BelroTix
                             }
                         }
                     }
+                    if (msix.Count == 0 && appx.Count == 0)
+                    {
+                        continue;
+                    }
                     ufolder.dependencies = new List<string>();
                     string folder_path = chosenFolder + parentFolder + "UWP\\";
                     if (msix.Count > 0)
@@ -429,11 +433,11 @@ namespace BelroTix
                     }
                     if (header.Contains("Win"))
                     {
-                        file_contents += "Start-Process -Wait " + header + " -PassThru | Out-Null\n";
+                        file_contents += "Start-Process -Wait \"" + header + "\" -PassThru | Out-Null\n";
                     }
                     else
                     {
-                        file_contents += "Start-Process -Wait " + header + " -PassThru | Out-Null\n";
+                        file_contents += "Start-Process -Wait \"" + header + "\" -PassThru | Out-Null\n";
                     }
                 }
                 if (!String.IsNullOrEmpty(file_contents))

@@ -95,7 +95,7 @@ namespace BelroTix.Tests
             var drivers = read("Drivers/pinstall.ps1").Replace("\\/", "\\").Replace('/', '\\');
             foreach (var setup in new[] { "chipset\\ChipsetSetup.exe", "audio\\Audio\\AudioSetup.exe", "ospack-de\\PackSetupDE.exe" })
             {
-                Assert.Contains("Start-Process -Wait $PSScriptRoot\\" + setup + " -PassThru", drivers);
+                Assert.Contains("Start-Process -Wait \"$PSScriptRoot\\" + setup + "\" -PassThru", drivers);
             }
             Assert.DoesNotContain("chkdev", drivers);
             Assert.Empty(Directory.GetFiles(kit, "*.zip", SearchOption.AllDirectories));
@@ -197,6 +197,22 @@ namespace BelroTix.Tests
                     Assert.False(File.Exists(kit + ".zip"));
                 }
             }
+        }
+
+        [Fact]
+        public void DriverPathsAreQuotedAndUWPFoldersWithoutAPackageAreSkipped()
+        {
+            var builder = new KitBuilder(new ProgressBar(), new Label(), new Label(), new WebClient(), false, new Label());
+            builder.startDownloads(folder);
+            foreach (var file in new[] { "Drivers/audio/Audio Driver/AudioSetup.exe", "UWP/tool/Tool.appx", "UWP/tool/docs/readme.txt", "UWP/tool/docs/Tool_License1.xml" })
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(kit, file)));
+                File.WriteAllText(Path.Combine(kit, file), "");
+            }
+            builder.buildDriversInstall();
+            builder.buildUWPPinstall();
+            Assert.Equal("Start-Process -Wait \"$PSScriptRoot\\audio\\Audio Driver\\AudioSetup.exe\" -PassThru | Out-Null\n", read("Drivers/pinstall.ps1").Replace("\\/", "\\").Replace('/', '\\'));
+            Assert.Equal("Add-AppxPackage -Path \"$PSScriptRoot\\tool\\Tool.appx\"\n", read("UWP/UWP_ps1.ps1").Replace("\\/", "\\").Replace('/', '\\'));
         }
 
         static TableLayoutPanel table(params CheckBox[] checks)
