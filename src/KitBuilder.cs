@@ -304,7 +304,10 @@ namespace BelroTix
             buildUWPPinstall();
             buildBIOSInstall();
             createMasterBatch();
-            zipPackage();
+            if (!zipPackage())
+            {
+                return;
+            }
             completedLabel.Text = "Kit Successfully Built";
             progressLabel.Visible = false;
 
@@ -945,7 +948,10 @@ namespace BelroTix
                 progressBar.Maximum = 1;
                 progressBar.Value = 0;
                 createMasterBatch();
-                zipPackage();
+                if (!zipPackage())
+                {
+                    return;
+                }
                 progressBar.PerformStep();
                 completedLabel.Text = "Kit Successfully Built";
                 progressLabel.Visible = false;
@@ -1013,7 +1019,7 @@ namespace BelroTix
         }
 
 
-        public void zipPackage()
+        public bool zipPackage()
         {
 
             string folderName = parentFolder.Substring(0, parentFolder.Length - 1);
@@ -1029,9 +1035,11 @@ namespace BelroTix
             catch (Exception e)
             {
                 MessageBox.Show(e.ToString());
+                return false;
             }
 
             exitLabel.Visible = true;
+            return true;
         }
 
 
