@@ -614,11 +614,11 @@ namespace BelroTix
                     powerShellContent += "$A2_home_path1 = \"HKCU:\\Software\\Lorvolin\\HotKey\\PButtonKey\\Assign\\001\\001\"\r\n";
                     powerShellContent += "If(-NOT (Test-Path $A2_home_path1)){\r\n\t New-Item $A2_home_path1 -Force | Out-Null\r\n}\r\n";
                     powerShellContent += "$A3_home_path = \"HKCU:\\SOFTWARE\\Lorvolin\\HotKey\\PButtonKey\\Assign\\002\"\r\n";
-                    powerShellContent += "If(-NOT(Test-Path $A3_home_path)){\r\n\t New-Item $A1_home_path -Force | Out-Null\r\n}\r\n";
+                    powerShellContent += "If(-NOT(Test-Path $A3_home_path)){\r\n\t New-Item $A3_home_path -Force | Out-Null\r\n}\r\n";
                     powerShellContent += "$A3_home_path1 = \"HKCU:\\Software\\Lorvolin\\HotKey\\PButtonKey\\Assign\\002\\001\"\r\n";
                     powerShellContent += "If(-NOT (Test-Path $A3_home_path1)){\r\n\t New-Item $A3_home_path1 -Force | Out-Null\r\n}\r\n";
                     powerShellContent += "$A4_home_path= \"HKCU:\\SOFTWARE\\Lorvolin\\HotKey\\PButtonKey\\Assign\\003\"\r\n";
-                    powerShellContent += "If(-NOT(Test-Path $A4_home_path)){\r\n\t New-Item $A4_home_path1 -Force | Out-Null\r\n}\r\n";
+                    powerShellContent += "If(-NOT(Test-Path $A4_home_path)){\r\n\t New-Item $A4_home_path -Force | Out-Null\r\n}\r\n";
                     powerShellContent += "$A4_home_path1 = \"HKCU:\\Software\\Lorvolin\\HotKey\\PButtonKey\\Assign\\003\\001\"\r\n";
                     powerShellContent += "If(-NOT (Test-Path $A4_home_path1)){\r\n\t New-Item $A4_home_path1 -Force | Out-Null\r\n}\r\n";
 
@@ -723,7 +723,7 @@ namespace BelroTix
                     powerShellContent += "$A2_home_path1 = \"HKCU:\\Software\\Lorvolin\\HotKey\\PButtonKey\\Assign\\001\\001\"\r\n";
                     powerShellContent += "If(-NOT (Test-Path $A2_home_path1)){\r\n\t New-Item $A2_home_path1 -Force | Out-Null\r\n}\r\n";
                     powerShellContent += "$A3_home_path = \"HKCU:\\SOFTWARE\\Lorvolin\\HotKey\\PButtonKey\\Assign\\002\"\r\n";
-                    powerShellContent += "If(-NOT(Test-Path $A3_home_path)){\r\n\t New-Item $A1_home_path -Force | Out-Null\r\n}\r\n";
+                    powerShellContent += "If(-NOT(Test-Path $A3_home_path)){\r\n\t New-Item $A3_home_path -Force | Out-Null\r\n}\r\n";
                     powerShellContent += "$A3_home_path1 = \"HKCU:\\Software\\Lorvolin\\HotKey\\PButtonKey\\Assign\\002\\001\"\r\n";
                     powerShellContent += "If(-NOT (Test-Path $A3_home_path1)){\r\n\t New-Item $A3_home_path1 -Force | Out-Null\r\n}\r\n";
 
@@ -736,7 +736,7 @@ namespace BelroTix
                     powerShellContent += "$A2_home_path_Key_1 = \"HKCU:\\Software\\Lorvolin\\HotKey\\PButtonKey\\Assign\\004\\001\"\r\n";
                     powerShellContent += "If(-NOT (Test-Path $A2_home_path_Key_1)){\r\n\t New-Item $A2_home_path_Key_1 -Force | Out-Null\r\n}\r\n";
                     powerShellContent += "$A3_home_path_Key = \"HKCU:\\SOFTWARE\\Lorvolin\\HotKey\\PButtonKey\\Assign\\005\"\r\n";
-                    powerShellContent += "If(-NOT(Test-Path $A3_home_path_Key)){\r\n\t New-Item $A1_home_path_Key -Force | Out-Null\r\n}\r\n";
+                    powerShellContent += "If(-NOT(Test-Path $A3_home_path_Key)){\r\n\t New-Item $A3_home_path_Key -Force | Out-Null\r\n}\r\n";
                     powerShellContent += "$A3_home_path_Key_1 = \"HKCU:\\Software\\Lorvolin\\HotKey\\PButtonKey\\Assign\\005\\001\"\r\n";
                     powerShellContent += "If(-NOT (Test-Path $A3_home_path_Key_1)){\r\n\t New-Item $A3_home_path_Key_1 -Force | Out-Null\r\n}\r\n";
                     foreach (Control group_control in btnTbl.Controls)
@@ -785,11 +785,11 @@ namespace BelroTix
                     powerShellContent += "$A2_home_path1 = \"HKCU:\\Software\\Lorvolin\\HotKey\\PButtonKey\\Assign\\001\\001\"\r\n";
                     powerShellContent += "If(-NOT (Test-Path $A2_home_path1)){\r\n\t New-Item $A2_home_path1 -Force | Out-Null\r\n}\r\n";
                     powerShellContent += "$A3_home_path = \"HKCU:\\SOFTWARE\\Lorvolin\\HotKey\\PButtonKey\\Assign\\002\"\r\n";
-                    powerShellContent += "If(-NOT(Test-Path $A3_home_path)){\r\n\t New-Item $A1_home_path -Force | Out-Null\r\n}\r\n";
+                    powerShellContent += "If(-NOT(Test-Path $A3_home_path)){\r\n\t New-Item $A3_home_path -Force | Out-Null\r\n}\r\n";
                     powerShellContent += "$A3_home_path1 = \"HKCU:\\Software\\Lorvolin\\HotKey\\PButtonKey\\Assign\\002\\001\"\r\n";
                     powerShellContent += "If(-NOT (Test-Path $A3_home_path1)){\r\n\t New-Item $A3_home_path1 -Force | Out-Null\r\n}\r\n";
                     powerShellContent += "$A4_home_path= \"HKCU:\\SOFTWARE\\Lorvolin\\HotKey\\PButtonKey\\Assign\\003\"\r\n";
-                    powerShellContent += "If(-NOT(Test-Path $A4_home_path)){\r\n\t New-Item $A4_home_path1 -Force | Out-Null\r\n}\r\n";
+                    powerShellContent += "If(-NOT(Test-Path $A4_home_path)){\r\n\t New-Item $A4_home_path -Force | Out-Null\r\n}\r\n";
                     powerShellContent += "$A4_home_path1 = \"HKCU:\\Software\\Lorvolin\\HotKey\\PButtonKey\\Assign\\003\\001\"\r\n";
                     powerShellContent += "If(-NOT (Test-Path $A4_home_path1)){\r\n\t New-Item $A4_home_path1 -Force | Out-Null\r\n}\r\n";
 
