@@ -335,11 +335,11 @@ namespace BelroTix {
                 if (CheckElement(child, "Mark")) {
                     var markName = child.Attributes["name"].Value;
                     int startIndex = markName.IndexOf("(MK");
-                    // The mark number is the three characters after "(" in "(MK", so "Unit (MK2)"
-                    // gives "MK2", and "Unit (MK12)" also gives only "MK1". Without "(MK" the
-                    // index is -1 and the first three characters of the name are taken; a name
-                    // shorter than three characters then throws.
-                    string markNum = markName.Substring(startIndex + 1, 3);
+                    // The mark number is the text after "(" in "(MK" up to ")", so "Unit (MK2)"
+                    // gives "MK2" and "Unit (MK12)" gives "MK12". Without "(MK" the first three
+                    // characters of the name are taken; a name shorter than three characters then
+                    // throws.
+                    string markNum = startIndex < 0 ? markName.Substring(0, 3) : markName.Substring(startIndex + 1).Split(')')[0];
                     Mark mark = new Mark();
                     mark.name = markName;
                     mark.number = markNum;

@@ -17,10 +17,10 @@ namespace BelroTix.Tests
         }
 
         [Fact]
-        public void MarkNumberIsTheThreeCharactersAfterTheParenthesis()
+        public void MarkNumberIsTheTextInTheParenthesis()
         {
             var marks = load("<Mark name='Unit (MK2)'>" + windows + "</Mark><Mark name='Unit (MK12)'>" + windows + "</Mark><Mark name='Plain'>" + windows + "</Mark>").models[0].marks;
-            Assert.Equal(new[] { "MK2", "MK1", "Pla" }, marks.Select(mark => mark.number));
+            Assert.Equal(new[] { "MK2", "MK12", "Pla" }, marks.Select(mark => mark.number));
             Assert.Same(marks[0].operatingSystems[0], marks[0].operatingSystems[0].languages[0].parentOS);
         }
 
