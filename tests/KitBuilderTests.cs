@@ -60,6 +60,12 @@ namespace BelroTix.Tests
             return File.ReadAllText(Path.Combine(kit, path));
         }
 
+        // Under Mono the found files come back with '/' after the folder; Windows gives '\'.
+        string readScript(string path)
+        {
+            return read(path).Replace("\\/", "\\").Replace('/', '\\');
+        }
+
         static void build(MainForm form, string folder)
         {
             form.buildKit(folder);
@@ -91,8 +97,7 @@ namespace BelroTix.Tests
                 Assert.True(form.exitLabel.Visible);
             }
 
-            // Under Mono the found files come back with '/' after the folder; Windows gives '\'.
-            var drivers = read("Drivers/pinstall.ps1").Replace("\\/", "\\").Replace('/', '\\');
+            var drivers = readScript("Drivers/pinstall.ps1");
             foreach (var setup in new[] { "chipset\\ChipsetSetup.exe", "audio\\Audio\\AudioSetup.exe", "ospack-de\\PackSetupDE.exe" })
             {
                 Assert.Contains("Start-Process -Wait \"$PSScriptRoot\\" + setup + "\" -PassThru", drivers);
@@ -178,7 +183,7 @@ namespace BelroTix.Tests
         {
             var corrupt = Path.Combine(folder, "corrupt.zip");
             File.WriteAllText(corrupt, "not a whole zip");
-            foreach (var (tag, table) in new (object, int)[] { (new BIOS { link = "http://127.0.0.1:8765/missing.exe" }, 1), (new Driver { link = new Uri(corrupt).AbsoluteUri }, 0) })
+            foreach (var tag in new object[] { new BIOS { link = "http://127.0.0.1:8765/missing.exe" }, new Driver { link = new Uri(corrupt).AbsoluteUri } })
             {
                 using (var form = new MainForm())
                 using (var timer = new Timer { Interval = 50, Enabled = true })
@@ -186,7 +191,7 @@ namespace BelroTix.Tests
                     var errors = 0;
                     timer.Tick += (sender, e) => Application.OpenForms.Cast<Form>().Where(dialog => dialog != form).ToList().ForEach(dialog => { errors++; dialog.Close(); });
                     form.Show();
-                    new[] { form.driversTbl, form.BIOSTbl }[table].Controls.Add(new CheckBox { Checked = true, Tag = tag });
+                    (tag is Driver ? form.driversTbl : form.BIOSTbl).Controls.Add(new CheckBox { Checked = true, Tag = tag });
                     form.buildKit(folder);
                     for (var watch = Stopwatch.StartNew(); errors == 0 && watch.Elapsed < TimeSpan.FromSeconds(20); System.Threading.Thread.Sleep(10))
                     {
@@ -211,8 +216,8 @@ namespace BelroTix.Tests
             }
             builder.buildDriversInstall();
             builder.buildUWPPinstall();
-            Assert.Equal("Start-Process -Wait \"$PSScriptRoot\\audio\\Audio Driver\\AudioSetup.exe\" -PassThru | Out-Null\n", read("Drivers/pinstall.ps1").Replace("\\/", "\\").Replace('/', '\\'));
-            Assert.Equal("Add-AppxPackage -Path \"$PSScriptRoot\\tool\\Tool.appx\"\n", read("UWP/UWP_ps1.ps1").Replace("\\/", "\\").Replace('/', '\\'));
+            Assert.Equal("Start-Process -Wait \"$PSScriptRoot\\audio\\Audio Driver\\AudioSetup.exe\" -PassThru | Out-Null\n", readScript("Drivers/pinstall.ps1"));
+            Assert.Equal("Add-AppxPackage -Path \"$PSScriptRoot\\tool\\Tool.appx\"\n", readScript("UWP/UWP_ps1.ps1"));
         }
 
         static TableLayoutPanel table(params CheckBox[] checks)
