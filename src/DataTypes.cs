@@ -215,10 +215,10 @@ namespace BelroTix {
         public override bool Equals(object obj) {
             if (this == obj) return true;
             if(obj == null || typeof(Mark) != obj.GetType()) return false;
-            Mark ok = (Mark) obj;
+            Mark other = (Mark) obj;
             // Marks are equal when their parent models are equal by id and their MK numbers match.
             // Names and contents are not compared.
-            return ok.parentModel.Equals(this.parentModel) && ok.number.Equals(this.number);
+            return other.parentModel.Equals(this.parentModel) && other.number.Equals(this.number);
         }
         public override string ToString() {
             return this.name;
@@ -238,9 +238,9 @@ namespace BelroTix {
         public override bool Equals(object obj) {
             if (this == obj) return true;
             if(obj == null || typeof(Model) != obj.GetType()) return false;
-            Model ok = (Model) obj;
+            Model other = (Model) obj;
             // Models are equal by id alone.
-            return ok.id.Equals(this.id);
+            return other.id.Equals(this.id);
         }
 
         public override string ToString() {
@@ -279,21 +279,21 @@ namespace BelroTix {
                     OS os = new OS();
                     var name = child.Attributes["name"].Value;
                     os.name = name;
-                    var osresult = new System.Collections.Generic.List<OSLanguage>();
+                    var languagelist = new System.Collections.Generic.List<OSLanguage>();
                     for (var child2 = child.FirstChild; child2 != null; child2 = child2.NextSibling) {
                         if (CheckElement(child2, "Language")) {
                             OSLanguage osLang = new OSLanguage();
-                            var osName = child2.Attributes["name"].Value;
-                            var osLink = child2.Attributes["link"].Value;
-                            osLang.language = osName;
-                            osLang.link = osLink;
+                            var languageName = child2.Attributes["name"].Value;
+                            var languageLink = child2.Attributes["link"].Value;
+                            osLang.language = languageName;
+                            osLang.link = languageLink;
                             // Each language keeps a back-reference to its OS, so the chosen
                             // language alone is enough to find the OS it belongs to.
                             osLang.parentOS = os;
-                            osresult.Add(osLang);
+                            languagelist.Add(osLang);
                         }
                     }
-                    os.languages = osresult.ToArray();
+                    os.languages = languagelist.ToArray();
                     result.Add(os);
                 }
             }
@@ -434,20 +434,20 @@ namespace BelroTix {
         }
 
         public void LoadModels(System.Xml.XmlNode modelsNode) {
-            var modelns = new System.Collections.Generic.List<Model>();
+            var modellist = new System.Collections.Generic.List<Model>();
             for (var child = modelsNode.FirstChild; child != null; child = child.NextSibling) {
                 if (CheckElement(child, "Model")) {
                     var model = LoadModel(child);
-                    modelns.Add(model);
+                    modellist.Add(model);
                 }
             }
             // Each call replaces the models array, and nothing is merged with an earlier load.
-            models = modelns.ToArray();
+            models = modellist.ToArray();
         }
 
-        public void LoadUWP(System.Xml.XmlNode Applications) {
-            var modelns = new System.Collections.Generic.List<UWPApp>();
-            for (var child = Applications.FirstChild; child != null; child = child.NextSibling) {
+        public void LoadUWP(System.Xml.XmlNode applicationsNode) {
+            var applist = new System.Collections.Generic.List<UWPApp>();
+            for (var child = applicationsNode.FirstChild; child != null; child = child.NextSibling) {
                 if (CheckElement(child, "UWP")) {
                     UWPApp uwp = new UWPApp();
                     var name = child.Attributes["name"].Value;
@@ -458,12 +458,12 @@ namespace BelroTix {
                     uwp.name = name;
                     uwp.link = link;
                     uwp.chkdev = chkdev;
-                    modelns.Add(uwp);
+                    applist.Add(uwp);
                 }
             }
             // Each call replaces the apps array. An app without a chkdev attribute is offered for
             // every mark.
-            apps = modelns.ToArray();
+            apps = applist.ToArray();
         }
 
         public void Load(System.IO.TextReader reader) {
@@ -474,9 +474,9 @@ namespace BelroTix {
             // Only the first Models and the first Applications element are read. If either is
             // absent, the indexer gives null and the loader below throws.
             var modelsNode = doc.GetElementsByTagName("Models")[0];
-            var AppNode = doc.GetElementsByTagName("Applications")[0];
+            var applicationsNode = doc.GetElementsByTagName("Applications")[0];
             LoadModels(modelsNode);
-            LoadUWP(AppNode);
+            LoadUWP(applicationsNode);
         }
     }
 
