@@ -282,18 +282,18 @@ namespace BelroTix
             }
         }
 
-        public void backgroundWorker1_DoWork(object sender, DoWorkEventArgs e)
+        public void worker_DoWork(object sender, DoWorkEventArgs e)
         {
             findZipFiles();
             unzip();
         }
 
-        public void backgroundWorker1_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        public void worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             progressBar.Value = completedFirstRound + e.ProgressPercentage * zipFiles.Length;
         }
 
-        public void backgroundWorker1_WorkCompleted(object sender, RunWorkerCompletedEventArgs e)
+        public void worker_WorkCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             if (e.Error != null)
             {

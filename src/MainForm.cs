@@ -180,9 +180,9 @@ namespace BelroTix
             progressLabel.Visible = true;
             var builder = new KitBuilder(progressBar, progressLabel, completedLabel, new WebClient(), false, exitLabel);
             builder.worker = new BackgroundWorker { WorkerReportsProgress = true };
-            builder.worker.DoWork += builder.backgroundWorker1_DoWork;
-            builder.worker.ProgressChanged += builder.backgroundWorker1_ProgressChanged;
-            builder.worker.RunWorkerCompleted += builder.backgroundWorker1_WorkCompleted;
+            builder.worker.DoWork += builder.worker_DoWork;
+            builder.worker.ProgressChanged += builder.worker_ProgressChanged;
+            builder.worker.RunWorkerCompleted += builder.worker_WorkCompleted;
             builder.collectLinks(UWPTbl, driversTbl, BIOSTbl, (OSLanguage)languageBox.SelectedItem);
             builder.startDownloads(folder);
             builder.buildAppButtonBatch(btnTbl, ((Mark)markBox.SelectedItem).name);
