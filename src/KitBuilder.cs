@@ -196,7 +196,7 @@ namespace BelroTix
 
         }
 
-        public void client_DownloadProgessOverride(object sender, DownloadProgressChangedEventArgs e)
+        public void client_DownloadProgressOverride(object sender, DownloadProgressChangedEventArgs e)
         {
             progressBar.Value = completedProgress + 3600;
         }
@@ -453,7 +453,7 @@ namespace BelroTix
 
         public void buildBIOSInstall()
         {
-            using (var exe_contents = Assembly.GetExecutingAssembly()
+            using (var updater_script = Assembly.GetExecutingAssembly()
      .GetManifestResourceStream("BelroTix.BIOSEC_Updater.ps1"))
             {
                 string output_folder = chosenFolder + parentFolder + "BIOS\\";
@@ -466,7 +466,7 @@ namespace BelroTix
 
                 using (var fileStream = File.Create(outputFilePath))
                 {
-                    exe_contents?.CopyTo(fileStream);
+                    updater_script?.CopyTo(fileStream);
                 }
             }
 
@@ -516,13 +516,12 @@ namespace BelroTix
             }
         }
 
-        public void buildAppButtonBatch(TableLayoutPanel btnTbl, string text)
+        public void buildAppButtonBatch(TableLayoutPanel btnTbl, string markName)
         {
-            string model = text;
             string powerShellContent = "";
             string applicationCommands = "";
             string function_name_types = "";
-            switch (model)
+            switch (markName)
             {
                 case "FZ-55[A/B/C] (MK1)":
                     powerShellContent += "$home_path = \"HKCU:\\SOFTWARE\\Lorvolin\\HotKey\\Button\"\r\n";
@@ -934,13 +933,13 @@ namespace BelroTix
                     }
                     break;
                 default:
-                    powerShellContent += "Something went wrong. " + model;
+                    powerShellContent += "Something went wrong. " + markName;
                     break;
             }
             Directory.CreateDirectory(chosenFolder + parentFolder + "Buttons\\");
             File.WriteAllText(chosenFolder + parentFolder + "Buttons\\install.ps1", powerShellContent + applicationCommands);
-            string file_path = string.Format("Start-Process -WindowStyle hidden -Wait powershell -arg {0}", "$PSScriptRoot\\install.ps1");
-            File.WriteAllText(chosenFolder + parentFolder + "Buttons\\pinstall.ps1", file_path);
+            string pin_contents = string.Format("Start-Process -WindowStyle hidden -Wait powershell -arg {0}", "$PSScriptRoot\\install.ps1");
+            File.WriteAllText(chosenFolder + parentFolder + "Buttons\\pinstall.ps1", pin_contents);
 
 
             if (downloadLinks.Count == 0)
@@ -964,27 +963,27 @@ namespace BelroTix
 
         public void createMasterBatch()
         {
-            string file_path = "";
+            string master_ps1 = "";
             string formLoading1 = "";
             string formLoading2 = "";
             string formLoading3 = "";
 
-            file_path += "[void] [System.Reflection.Assembly]::LoadWithPartialName(\"System.Windows.Forms\")\r\n$Form = New-Object System.Windows.Forms.Form\r\n$Form.Text = \"Loading\"\r\n$Form.Size = New-Object System.Drawing.Size(300,100)\r\n$Form.StartPosition = \"CenterScreen\"";
+            master_ps1 += "[void] [System.Reflection.Assembly]::LoadWithPartialName(\"System.Windows.Forms\")\r\n$Form = New-Object System.Windows.Forms.Form\r\n$Form.Text = \"Loading\"\r\n$Form.Size = New-Object System.Drawing.Size(300,100)\r\n$Form.StartPosition = \"CenterScreen\"";
             if (File.Exists(chosenFolder + parentFolder + "Drivers\\pinstall.ps1"))
             {
                 formLoading1 = "\r\n                Add-Type -AssemblyName System.Windows.Forms\r\n\r\n                $Form = New-Object System.Windows.Forms.Form\r\n                $Form.Text = \"Loading\"\r\n                $Form.Size = New-Object System.Drawing.Size(300,100)\r\n                $Form.StartPosition = \"CenterScreen\"\r\n\r\n                $Label = New-Object System.Windows.Forms.Label\r\n                $Label.Text = \"Loading Drivers Configurations\"\r\n                $Label.AutoSize = $true\r\n                $Label.Location = New-Object System.Drawing.Size(10,10)\r\n                $Form.Controls.Add($Label)\r\n\r\n                $ProgressBar = New-Object System.Windows.Forms.ProgressBar\r\n                $ProgressBar.Location = New-Object System.Drawing.Size(10,40)\r\n                $ProgressBar.Size = New-Object System.Drawing.Size(260,20)\r\n                $Form.Controls.Add($ProgressBar)\r\n\r\n                $Form.Show()\r\n                for ($i = 1; $i -le 100; $i++) {\r\n                    $ProgressBar.Value = $i\r\n                    $Form.Refresh()\r\n                    Start-Sleep -Milliseconds 50 # Adjust this to control how long the loading screen displays\r\n                 }\r\n                $Label.Visible = $false\r\n                $ProgressBar.Visible = $false\r\n                ";
 
-                file_path += formLoading1 + "\n";
-                file_path += "Start-Process powershell -Wait -ArgumentList \"-File $PSScriptRoot\\Drivers\\pinstall.ps1\" -PassThru |Out-Null\n";
-                file_path += "$Label2 = New-Object System.Windows.Forms.Label\r\n                $Label2.Text = \"Drivers Successfully Installed\"\r\n                $Label2.AutoSize = $true\r\n                $Label2.Location = New-Object System.Drawing.Size(10,10)\r\n                $Form.Controls.Add($Label2)\r\n                $Form.Show()\r\n$Form.Refresh()\r\nStart-Sleep -Seconds 2\r\n                $Form.Dispose()\r\n";
+                master_ps1 += formLoading1 + "\n";
+                master_ps1 += "Start-Process powershell -Wait -ArgumentList \"-File $PSScriptRoot\\Drivers\\pinstall.ps1\" -PassThru |Out-Null\n";
+                master_ps1 += "$Label2 = New-Object System.Windows.Forms.Label\r\n                $Label2.Text = \"Drivers Successfully Installed\"\r\n                $Label2.AutoSize = $true\r\n                $Label2.Location = New-Object System.Drawing.Size(10,10)\r\n                $Form.Controls.Add($Label2)\r\n                $Form.Show()\r\n$Form.Refresh()\r\nStart-Sleep -Seconds 2\r\n                $Form.Dispose()\r\n";
             }
 
             if (File.Exists(chosenFolder + parentFolder + "UWP\\pinstall.ps1"))
             {
                 formLoading2 = "\r\n                Add-Type -AssemblyName System.Windows.Forms\r\n\r\n                $Form = New-Object System.Windows.Forms.Form\r\n                $Form.Text = \"Loading\"\r\n                $Form.Size = New-Object System.Drawing.Size(300,100)\r\n                $Form.StartPosition = \"CenterScreen\"\r\n\r\n                $Label = New-Object System.Windows.Forms.Label\r\n                $Label.Text = \"Loading UWP Configurations\"\r\n                $Label.AutoSize = $true\r\n                $Label.Location = New-Object System.Drawing.Size(10,10)\r\n                $Form.Controls.Add($Label)\r\n\r\n                $ProgressBar = New-Object System.Windows.Forms.ProgressBar\r\n                $ProgressBar.Location = New-Object System.Drawing.Size(10,40)\r\n                $ProgressBar.Size = New-Object System.Drawing.Size(260,20)\r\n                $Form.Controls.Add($ProgressBar)\r\n\r\n                $Form.Show()\r\n\r\n                for ($i = 1; $i -le 100; $i++) {\r\n                    $ProgressBar.Value = $i\r\n                    $Form.Refresh()\r\n                    Start-Sleep -Milliseconds 50 # Adjust this to control how long the loading screen displays\r\n                 }\r\n\r\n                $Form.Dispose()\r\n                ";
 
-                file_path += formLoading2 + "\n";
-                file_path += "Start-Process powershell -Wait -ArgumentList \"-File $PSScriptRoot\\UWP\\pinstall.ps1\" -PassThru |Out-Null\n";
+                master_ps1 += formLoading2 + "\n";
+                master_ps1 += "Start-Process powershell -Wait -ArgumentList \"-File $PSScriptRoot\\UWP\\pinstall.ps1\" -PassThru |Out-Null\n";
 
             }
 
@@ -993,17 +992,17 @@ namespace BelroTix
 
                 formLoading3 = "\r\n                Add-Type -AssemblyName System.Windows.Forms\r\n\r\n                $Form = New-Object System.Windows.Forms.Form\r\n                $Form.Text = \"Loading\"\r\n                $Form.Size = New-Object System.Drawing.Size(300,100)\r\n                $Form.StartPosition = \"CenterScreen\"\r\n\r\n                $Label = New-Object System.Windows.Forms.Label\r\n                $Label.Text = \"Loading Buttons Configurations\"\r\n                $Label.AutoSize = $true\r\n                $Label.Location = New-Object System.Drawing.Size(10,10)\r\n                $Form.Controls.Add($Label)\r\n\r\n                $ProgressBar = New-Object System.Windows.Forms.ProgressBar\r\n                $ProgressBar.Location = New-Object System.Drawing.Size(10,40)\r\n                $ProgressBar.Size = New-Object System.Drawing.Size(260,20)\r\n                $Form.Controls.Add($ProgressBar)\r\n\r\n                $Form.Show()\r\n\r\n                for ($i = 1; $i -le 100; $i++) {\r\n                    $ProgressBar.Value = $i\r\n                    $Form.Refresh()\r\n                    Start-Sleep -Milliseconds 50 # Adjust this to control how long the loading screen displays\r\n                 }\r\n\r\n                $Form.Dispose()\r\n                ";
 
-                file_path += formLoading3 + "\n";
-                file_path += "Start-Process powershell -Wait -ArgumentList \"-File $PSScriptRoot\\Buttons\\pinstall.ps1\" -PassThru |Out-Null\n";
+                master_ps1 += formLoading3 + "\n";
+                master_ps1 += "Start-Process powershell -Wait -ArgumentList \"-File $PSScriptRoot\\Buttons\\pinstall.ps1\" -PassThru |Out-Null\n";
 
             }
 
             if (File.Exists(chosenFolder + parentFolder + "BIOS\\pinstall.ps1"))
             {
-                file_path += "Start-Process powershell -Wait -ArgumentList \"-File $PSScriptRoot\\BIOS\\pinstall.ps1\" -PassThru |Out-Null\n";
+                master_ps1 += "Start-Process powershell -Wait -ArgumentList \"-File $PSScriptRoot\\BIOS\\pinstall.ps1\" -PassThru |Out-Null\n";
             }
 
-            File.WriteAllText(chosenFolder + parentFolder + "pinstall.ps1", file_path);
+            File.WriteAllText(chosenFolder + parentFolder + "pinstall.ps1", master_ps1);
 
             string master_vbs = "";
 
