@@ -520,7 +520,6 @@ namespace BelroTix
         {
             string powerShellContent = "";
             string applicationCommands = "";
-            string function_name_types = "";
             switch (markName)
             {
                 case "FZ-55[A/B/C] (MK1)":
@@ -540,18 +539,15 @@ namespace BelroTix
                             {
                                 if (this_group_func.type == "REG_DWORD")
                                 {
-                                    function_name_types = "DWORD";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType " + function_name_types + " -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType DWORD -Force | Out-Null\r\n";
                                 }
                             }
                             else
                             {
                                 if (this_group_func.application.pathtype == "REG_SZ")
                                 {
-                                    function_name_types = "ExpandString";
-                                    string init_dword = "DWORD";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType " + init_dword + " -Force | Out-Null\r\n";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.application.pathreg + "\" ` -Value \"`\"" + this_group_func.application.path + "`\"\"` -PropertyType " + function_name_types + " -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType DWORD -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.application.pathreg + "\" ` -Value \"`\"" + this_group_func.application.path + "`\"\"` -PropertyType ExpandString -Force | Out-Null\r\n";
 
                                 }
                             }
@@ -578,18 +574,15 @@ namespace BelroTix
                             {
                                 if (this_group_func.type == "REG_DWORD")
                                 {
-                                    function_name_types = "DWORD";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType " + function_name_types + " -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType DWORD -Force | Out-Null\r\n";
                                 }
                             }
                             else
                             {
                                 if (this_group_func.application.pathtype == "REG_SZ")
                                 {
-                                    function_name_types = "ExpandString";
-                                    string init_dword = "DWORD";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType " + init_dword + " -Force | Out-Null\r\n";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.application.pathreg + "\" ` -Value \"`\"" + this_group_func.application.path + "`\"\"` -PropertyType " + function_name_types + " -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType DWORD -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.application.pathreg + "\" ` -Value \"`\"" + this_group_func.application.path + "`\"\"` -PropertyType ExpandString -Force | Out-Null\r\n";
 
                                 }
                             }
@@ -647,18 +640,15 @@ namespace BelroTix
                             {
                                 if (this_group_func.type == "REG_DWORD")
                                 {
-                                    function_name_types = "DWORD";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType " + function_name_types + " -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType DWORD -Force | Out-Null\r\n";
                                 }
                             }
                             else
                             {
                                 if (this_group_func.application.pathtype == "REG_SZ")
                                 {
-                                    function_name_types = "ExpandString";
-                                    string init_dword = "DWORD";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType " + init_dword + " -Force | Out-Null\r\n";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\\001\" -Name \"" + this_group_func.application.pathreg + "\" ` -Value \"`\"" + this_group_func.application.path + "`\"\"` -PropertyType " + function_name_types + " -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType DWORD -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\\001\" -Name \"" + this_group_func.application.pathreg + "\" ` -Value \"`\"" + this_group_func.application.path + "`\"\"` -PropertyType ExpandString -Force | Out-Null\r\n";
 
                                 }
                             }
@@ -687,18 +677,15 @@ namespace BelroTix
                             {
                                 if (this_group_func.type == "REG_DWORD")
                                 {
-                                    function_name_types = "DWORD";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType " + function_name_types + " -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType DWORD -Force | Out-Null\r\n";
                                 }
                             }
                             else
                             {
                                 if (this_group_func.application.pathtype == "REG_SZ")
                                 {
-                                    function_name_types = "ExpandString";
-                                    string init_dword = "DWORD";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType " + init_dword + " -Force | Out-Null\r\n";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.application.pathreg + "\" ` -Value \"`\"" + this_group_func.application.path + "`\"\"` -PropertyType " + function_name_types + " -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType DWORD -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.application.pathreg + "\" ` -Value \"`\"" + this_group_func.application.path + "`\"\"` -PropertyType ExpandString -Force | Out-Null\r\n";
 
                                 }
                             }
@@ -747,18 +734,15 @@ namespace BelroTix
                             {
                                 if (this_group_func.type == "REG_DWORD")
                                 {
-                                    function_name_types = "DWORD";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType " + function_name_types + " -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType DWORD -Force | Out-Null\r\n";
                                 }
                             }
                             else
                             {
                                 if (this_group_func.application.pathtype == "REG_SZ")
                                 {
-                                    function_name_types = "ExpandString";
-                                    string init_dword = "DWORD";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType " + init_dword + " -Force | Out-Null\r\n";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\\001\" -Name \"" + this_group_func.application.pathreg + "\" ` -Value \"`\"" + this_group_func.application.path + "`\"\"` -PropertyType " + function_name_types + " -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType DWORD -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\\001\" -Name \"" + this_group_func.application.pathreg + "\" ` -Value \"`\"" + this_group_func.application.path + "`\"\"` -PropertyType ExpandString -Force | Out-Null\r\n";
 
                                 }
                             }
@@ -818,18 +802,15 @@ namespace BelroTix
                             {
                                 if (this_group_func.type == "REG_DWORD")
                                 {
-                                    function_name_types = "DWORD";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType " + function_name_types + " -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType DWORD -Force | Out-Null\r\n";
                                 }
                             }
                             else
                             {
                                 if (this_group_func.application.pathtype == "REG_SZ")
                                 {
-                                    function_name_types = "ExpandString";
-                                    string init_dword = "DWORD";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType " + init_dword + " -Force | Out-Null\r\n";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\\001\" -Name \"" + this_group_func.application.pathreg + "\" ` -Value \"`\"" + this_group_func.application.path + "`\"\"` -PropertyType " + function_name_types + " -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType DWORD -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\\001\" -Name \"" + this_group_func.application.pathreg + "\" ` -Value \"`\"" + this_group_func.application.path + "`\"\"` -PropertyType ExpandString -Force | Out-Null\r\n";
 
                                 }
                             }
@@ -864,18 +845,15 @@ namespace BelroTix
                             {
                                 if (this_group_func.type == "REG_DWORD")
                                 {
-                                    function_name_types = "DWORD";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType " + function_name_types + " -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType DWORD -Force | Out-Null\r\n";
                                 }
                             }
                             else
                             {
                                 if (this_group_func.application.pathtype == "REG_SZ")
                                 {
-                                    function_name_types = "ExpandString";
-                                    string init_dword = "DWORD";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType " + init_dword + " -Force | Out-Null\r\n";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.application.pathreg + "\" ` -Value \"`\"" + this_group_func.application.path + "`\"\"` -PropertyType " + function_name_types + " -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType DWORD -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.application.pathreg + "\" ` -Value \"`\"" + this_group_func.application.path + "`\"\"` -PropertyType ExpandString -Force | Out-Null\r\n";
 
                                 }
                             }
@@ -911,18 +889,15 @@ namespace BelroTix
                             {
                                 if (this_group_func.type == "REG_DWORD")
                                 {
-                                    function_name_types = "DWORD";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType " + function_name_types + " -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType DWORD -Force | Out-Null\r\n";
                                 }
                             }
                             else
                             {
                                 if (this_group_func.application.pathtype == "REG_SZ")
                                 {
-                                    function_name_types = "ExpandString";
-                                    string init_dword = "DWORD";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType " + init_dword + " -Force | Out-Null\r\n";
-                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.application.pathreg + "\" ` -Value \"`\"" + this_group_func.application.path + "`\"\"` -PropertyType " + function_name_types + " -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.regname + "\" -Value " + this_group_func.value + " -PropertyType DWORD -Force | Out-Null\r\n";
+                                    applicationCommands += "New-ItemProperty -Path \"" + this_group_func.registrylocation + "\" -Name \"" + this_group_func.application.pathreg + "\" ` -Value \"`\"" + this_group_func.application.path + "`\"\"` -PropertyType ExpandString -Force | Out-Null\r\n";
 
                                 }
                             }
