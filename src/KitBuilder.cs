@@ -228,7 +228,7 @@ namespace BelroTix
             previousProgress = e.ProgressPercentage;
         }
 
-        public void client_Completed(object? sender, AsyncCompletedEventArgs? args)
+        public void client_Completed(object sender, AsyncCompletedEventArgs args)
         {
             if (args.Error != null)
             {
@@ -265,7 +265,7 @@ namespace BelroTix
               Directory.GetFiles(chosenFolder + parentFolder + "UWP\\", "*.zip", SearchOption.TopDirectoryOnly).ToList();
 
             }
-            zipFiles = UWPZipFiles.Concat(driverZipFiles).ToList().ToArray();
+            zipFiles = UWPZipFiles.Concat(driverZipFiles).ToArray();
 
         }
 
@@ -320,9 +320,8 @@ namespace BelroTix
                 string file_contents = "";
                 string[] xmls = Directory.GetFiles(chosenFolder + parentFolder + "UWP\\", "*.xml", SearchOption.AllDirectories);
                 string[] all_files = Directory.GetFiles(chosenFolder + parentFolder + "UWP\\", "*.*", SearchOption.AllDirectories);
-                List<string> xmls_list = xmls.ToList();
                 List<string> all = all_files.ToList();
-                all.AddRange(xmls_list);
+                all.AddRange(xmls);
                 List<List<string>> files_list = all.GroupBy(i => Path.GetDirectoryName(i)).Select(grp => grp.ToList()).ToList();
 
                 List<UWPFolder> UWPFolders = new List<UWPFolder>();
